@@ -205,6 +205,8 @@ public sealed partial class LauncherUpdates : IDisposable
                 await output.WriteAsync(buffer.AsMemory(0, read), token);
                 progress?.Report(received);
             }
+            // Closes the part first so its buffered bytes are on disk when it is checked and moved.
+            await output.DisposeAsync();
             // The .part file is checked before it replaces the target, so the final name only ever
             // holds a verified installer.
             await VerifyInstallerAsync(release, part, token);

@@ -1,0 +1,1 @@
+-- Stand-in for the player's Abyssrok options in the sample feed (stubs/feed); kept once it exists.
