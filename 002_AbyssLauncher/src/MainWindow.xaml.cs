@@ -32,6 +32,10 @@ public partial class MainWindow : Window
     private readonly string publicKey = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Assets", "updates-public.pem"));
     private readonly CancellationTokenSource lifetime = new();
     private Game selected;
+    /// <summary>
+    /// The game whose install state InstallLabel shows.
+    /// </summary>
+    private string renderedGame;
     private CancellationTokenSource transfer;
     private bool busy, refreshing, closeWhenDone, launcherUpdating, updateHandoff;
     /// <summary>
@@ -110,9 +114,7 @@ public partial class MainWindow : Window
     {
         var tiles = snapshot.Catalog.Games.Select(g =>
         {
-            // Managed games count as installed from their own install state; FiveM and Hytale only
-            // need their launcher to be found.
-            bool installed = Managed(g) ? IsInstalled(g) : DisplayKind(g) == "fivem" ? HasFiveM() : FindExternal(g.Id) is not null;
+            (string status, string action) = StateLabels(g);
             return new GameTile(
                 g.Id,
                 DisplayKind(g) == "ragnarok" ? "Ragnarok" : g.Name,
@@ -125,12 +127,49 @@ public partial class MainWindow : Window
                 },
                 LauncherContent.Art(DisplayKind(g)),
                 LauncherContent.Accent(DisplayKind(g)),
-                installed ? Managed(g) ? "●  Spiel installiert" : "●  Launcher gefunden" : "○  Noch nicht eingerichtet",
-                installed ? DisplayKind(g) == "fivem" ? "▶  Verbinden" : "▶  Spielen" : Managed(g) ? "↓  Installieren" : "↗  Einrichten",
+                status,
+                action,
                 !InteractionLocked);
         }).ToList();
         HomeGames.ItemsSource = tiles;
         LibraryGames.ItemsSource = tiles;
+    }
+
+    /// <summary>
+    /// The status and action wording of a game, shared by the cards and the game page.
+    /// </summary>
+    private (string Status, string Action) StateLabels(Game g)
+    {
+        // Managed games count as installed from their own install state; FiveM and Hytale only
+        // need their launcher to be found.
+        bool installed = Managed(g) ? IsInstalled(g) : DisplayKind(g) == "fivem" ? HasFiveM() : FindExternal(g.Id) is not null;
+        return (installed ? Managed(g) ? "●  Spiel installiert" : "●  Launcher gefunden" : "○  Noch nicht eingerichtet",
+                installed ? DisplayKind(g) == "fivem" ? "▶  Verbinden" : "▶  Spielen" : Managed(g) ? "↓  Installieren" : "↗  Einrichten");
+    }
+
+    /// <summary>
+    /// Fills the game page from the selected game and its state, then its presentation. The install
+    /// message is only replaced when another game is shown, so a launch message written just
+    /// before stays.
+    /// </summary>
+    private void Render()
+    {
+        string folder = settings.Folder(selected.Id);
+        (string status, string action) = StateLabels(selected);
+        InstallState state = IsInstalled(selected) ? GameInstaller.State(folder) : null;
+        GameTitle.Text = DisplayKind(selected) == "ragnarok" ? "Ragnarok" : selected.Name;
+        GameBadge.Text = LauncherContent.CategoryLabel(DisplayKind(selected));
+        HeroMeta.Text = "Katalog " + selected.Version + (Managed(selected) ? "  ·  Installiert " + (state?.Version ?? "–") + "  ·  " + folder : "");
+        ServerAddress.Text = string.IsNullOrWhiteSpace(selected.ServerAddress) ? "–" : selected.ServerAddress + ":" + selected.ServerPort;
+        PlayButton.Content = busy ? "Bitte warten …" : action;
+        CopyButton.Content = "Kopieren";
+        if (renderedGame != selected.Id)
+        {
+            renderedGame = selected.Id;
+            InstallLabel.Text = status;
+            InstallDetail.Text = "";
+        }
+        RenderPresentation();
     }
 
     private void SyncAvailability()
