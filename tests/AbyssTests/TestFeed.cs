@@ -100,6 +100,7 @@ public sealed class FeedServer : IDisposable
                 await context.Response.OutputStream.WriteAsync(bytes.AsMemory(0, stall));
                 await context.Response.OutputStream.FlushAsync();
                 await Task.Delay(TimeSpan.FromSeconds(30));
+                from = stall;
             }
             await context.Response.OutputStream.WriteAsync(bytes.AsMemory(from));
         }
