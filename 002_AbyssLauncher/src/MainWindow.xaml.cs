@@ -360,6 +360,8 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task ProbeServer()
     {
+        // The probed game is kept, since the selection may change while the probe runs.
+        Game probed = selected;
         string address = selected.ServerAddress;
         int port = selected.ServerPort;
         string message;
@@ -413,17 +415,17 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !lifetime.IsCancellationRequested)
         {
-            message = DisplayKind(selected) == "fivem"
+            message = DisplayKind(probed) == "fivem"
                 ? "Erlebnis-Status konnte nicht geladen werden · FiveM kann trotzdem Server-Informationen verwenden."
                 : $"Adresse gesetzt · TCP {port} konnte von deinem PC nicht bestätigt werden. Der Server ist möglicherweise dennoch online oder blockiert diese Meldung.";
             reachable = false;
         }
         // A newer probe has started since this one; its result wins.
         if (current != Interlocked.Read(ref probeSequence)) return;
-        serverStates[selected.Id] = new(reachable ? "FiveM erreichbar" : DisplayKind(selected) == "fivem" ? "FiveM-Status nicht verfügbar" : "Keine Bestätigung", message, reachable);
+        serverStates[probed.Id] = new(reachable ? DisplayKind(probed) == "fivem" ? "FiveM erreichbar" : "Server erreichbar" : DisplayKind(probed) == "fivem" ? "FiveM-Status nicht verfügbar" : "Keine Bestätigung", message, reachable);
         // Redraws only when the probed game is the last stored key or the home or game page is
         // showing.
-        if (selected.Id == serverStates.Keys.LastOrDefault() || page is "home" or "game") Render();
+        if (probed.Id == serverStates.Keys.LastOrDefault() || page is "home" or "game") Render();
     }
 
     private static Version LauncherVersion => typeof(App).Assembly.GetName().Version;
@@ -864,6 +866,7 @@ public partial class MainWindow : Window
         }
         var dialog = new OpenFolderDialog { Title = selected.Kind == "minecraft" ? "Leeren Ordner oder vorhandene AbyssSMP-Instanz wählen" : "Leeren Installationsordner oder vorhandenen Abyssrok-Client wählen", InitialDirectory = Directory.Exists(settings.Folder(selected.Id)) ? settings.Folder(selected.Id) : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) };
         if (dialog.ShowDialog(this) == true)
+        try
         {
             // Rejects a folder given through a link before the folder is used.
             Safety.RejectLinks(dialog.FolderName);
@@ -878,6 +881,11 @@ public partial class MainWindow : Window
                 return;
             }
             settings.GameFolders[selected.Id] = dialog.FolderName; settings.Save(); Render(); _ = ProbeServer();
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
+        {
+            Log(ex);
+            MessageBox.Show(this, ex.Message, "Installationsordner");
         }
     }
     private async void OpenSettings(object sender, RoutedEventArgs e)
