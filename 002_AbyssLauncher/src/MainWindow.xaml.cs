@@ -422,7 +422,7 @@ public partial class MainWindow : Window
         }
         // A newer probe has started since this one; its result wins.
         if (current != Interlocked.Read(ref probeSequence)) return;
-        serverStates[probed.Id] = new(reachable ? DisplayKind(probed) == "fivem" ? "FiveM erreichbar" : "Server erreichbar" : DisplayKind(probed) == "fivem" ? "FiveM-Status nicht verfügbar" : "Keine Bestätigung", message, reachable);
+        serverStates[probed.Id] = new(DisplayKind(probed) == "fivem" ? reachable ? "FiveM erreichbar" : "FiveM-Status nicht verfügbar" : reachable ? "Server erreichbar" : "Keine Bestätigung", message, reachable);
         // Redraws only when the probed game is the last stored key or the home or game page is
         // showing.
         if (probed.Id == serverStates.Keys.LastOrDefault() || page is "home" or "game") Render();
