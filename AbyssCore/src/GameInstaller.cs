@@ -2,8 +2,6 @@ namespace Abyss.Core;
 
 public sealed class GameInstaller(FeedClient feed)
 {
-    private FeedClient _feed = feed;
-
     public static InstallState? State(string folder)
     {
         string path = Path.Combine(folder, ".abyss", "installed.json");
@@ -90,7 +88,7 @@ public sealed class GameInstaller(FeedClient feed)
         {
             string part = Path.Combine(staging, file.Sha256 + ".part");
             Safety.RejectLinks(part);
-            await _feed.DownloadAsync(baseUri, file, part, new ImmediateProgress<long>(bytes =>
+            await feed.DownloadAsync(baseUri, file, part, new ImmediateProgress<long>(bytes =>
                 progress?.Report(new TransferProgress("Herunterladen", file.Path, prior + bytes, download))), token);
             prior += file.Size;
         }
