@@ -1,8 +1,6 @@
 using System.IO;
 using System.Windows;
-using System.Windows.Threading;
 using Abyss.Core;
-using Threading = System.Threading;
 
 namespace Abyss.Launcher;
 
@@ -12,12 +10,12 @@ public partial class App : Application
     /// Held from startup until exit so a second launcher under the same user sees the name as
     /// taken.
     /// </summary>
-    private Threading.Mutex? instance;
+    private Mutex? instance;
     protected override void OnStartup(StartupEventArgs e)
     {
         // The Local\ prefix scopes the name to the session and the user name keeps it per user, so
         // only the same user's second start is refused.
-        instance = new Threading.Mutex(true, @"Local\AbyssNetworkLauncher-" + Environment.UserName, out var created);
+        instance = new Mutex(true, @"Local\AbyssNetworkLauncher-" + Environment.UserName, out var created);
         if (!created) { MessageBox.Show("Der Abyss Launcher ist bereits geöffnet.", "Abyss Network"); Shutdown(); return; }
         // Each unhandled UI exception is appended to launcher.log with a timestamp and then marked
         // handled, so the launcher keeps running after showing the message.
