@@ -384,15 +384,11 @@ public partial class MainWindow : Window
             {
                 // The four-second limit is linked to the window lifetime, so closing the window
                 // also ends the wait.
-                CancellationTokenSource timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+                using var timeout = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
                 timeout.CancelAfter(TimeSpan.FromSeconds(4));
-                try
-                {
-                    FiveMPlayers players = await FiveMStatus.ReadAsync(selected, timeout.Token);
-                    message = $"{players.Online} von {players.Maximum} Spielern online";
-                    reachable = true;
-                }
-                finally { timeout.Dispose(); }
+                FiveMPlayers players = await FiveMStatus.ReadAsync(selected, timeout.Token);
+                message = $"{players.Online} von {players.Maximum} Spielern online";
+                reachable = true;
             }
             else
             {
