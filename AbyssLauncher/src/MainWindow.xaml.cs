@@ -435,7 +435,7 @@ public partial class MainWindow : Window
     {
         // Only one of update, refresh or install may run at a time; all three set flags read by
         // InteractionLocked.
-        if (busy || refreshing || launcherUpdating) return false;
+        if (InteractionLocked) return false;
         if (automatic && !settings.AutoUpdateLauncher) { LauncherStatus.Text = "Launcher-Updates: manuell"; return false; }
         launcherUpdating = true; SyncAvailability();
         // SyncAvailability re-enables some controls by its own rules. These are forced off again
@@ -556,7 +556,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task RefreshAsync(bool automatic)
     {
-        if (busy || refreshing || launcherUpdating) return;
+        if (InteractionLocked) return;
         refreshing = true; SyncAvailability(); GameNav.IsEnabled = FolderButton.IsEnabled = false;
         PlayButton.IsEnabled = RefreshButton.IsEnabled = false;
         try
@@ -845,7 +845,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void ChooseFolder(object sender, RoutedEventArgs e)
     {
-        if (busy || refreshing || launcherUpdating) return;
+        if (InteractionLocked) return;
         if (!Managed(selected))
         {
             bool fivem = selected.Kind == "fivem";
@@ -886,7 +886,7 @@ public partial class MainWindow : Window
     }
     private async void OpenSettings(object sender, RoutedEventArgs e)
     {
-        if (busy || refreshing || launcherUpdating) return;
+        if (InteractionLocked) return;
         // A refresh follows only when the settings dialog was confirmed.
         if (new SettingsWindow(settings) { Owner = this }.ShowDialog() == true) await RefreshAsync(false);
     }
